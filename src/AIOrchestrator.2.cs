@@ -175,7 +175,7 @@ namespace CyneRex.AI.Orchestrator
 
             try
             {
-                return await HandleCoreAsync(sessionId, userMessage, modelId, token, serverEndpoint, mcpEndpoints, mode, maxTokens, temperature, maxSteps, NullProgressChannel.Instance, ct, taskId: taskId, instanceId: instanceId, uowId: uowId).ConfigureAwait(false);
+                return await ChatAsync(sessionId, userMessage, modelId, NullProgressChannel.Instance, ct, serverEndpoint, mode, temperature, maxTokens, null, mcpEndpoints, maxSteps, taskId, instanceId, uowId, token).ConfigureAwait(false);
             }
             finally
             {
@@ -206,7 +206,7 @@ namespace CyneRex.AI.Orchestrator
 
             try
             {
-                return await HandleCoreAsync(sessionId, userMessage, modelId, token, serverEndpoint, mcpEndpoints, mode, maxTokens, temperature, maxSteps, progress, ct, seedMessages, taskId, instanceId, uowId).ConfigureAwait(false);
+                return await ChatAsync(sessionId, userMessage, modelId, progress, ct, serverEndpoint, mode, temperature, maxTokens, seedMessages, mcpEndpoints, maxSteps, taskId, instanceId, uowId, token).ConfigureAwait(false);
             }
             finally
             {
@@ -214,332 +214,7 @@ namespace CyneRex.AI.Orchestrator
             }
         }
 
-        private async Task<string> HandleCoreAsync(
-            string sessionId,
-            string userMessage,
-            string modelId,
-            string? token,
-            string serverEndpoint,
-            IEnumerable<string> mcpEndpoints,
-            OrchestratorMode mode,
-            int maxTokens,
-            double temperature,
-            int maxSteps,
-            IProgressChannel progress,
-            CancellationToken ct,
-            IEnumerable<SeedMessageDto>? seedMessages = null,
-            string? taskId = null,
-            int instanceId = 0,
-            string? uowId = null)
-        {
-            var kernel = await _kernelFactory
-                .GetOrCreateAsync(sessionId, serverEndpoint, mcpEndpoints, modelId, mode, ct)
-                .ConfigureAwait(false);
-
-            var chatService = kernel.GetRequiredService<IChatCompletionService>();
-
-            // The count is taken without enumerating the sequence when it is an ICollection.
-            // Otherwise Count() enumerates it once, before the second enumeration further down.
-            var seedCount = seedMessages is { } seedCollection
-                ? (seedCollection as System.Collections.ICollection)?.Count
-                    ?? seedCollection.Count()
-                : 0;
-
-            var ownership = _sessionCache.GetOrCreateForRequest(sessionId);
-            var disposeSessionAfter = !ownership.IsPersistent;
-            try
-            {
-            var history = ownership.History;
-            var isNew = ownership.IsNew;
-
-            // A new non-continuation message that follows a history ending in anything other than
-            // an Assistant reply means the previous turn never finished. Everything after that
-            // turn's user message is cut off so its partial tool work is not replayed.
-            if (history.Count > 0 && !IsContinuationPhrase(userMessage)
-                && history.Last().Role != AuthorRole.Assistant)
-            {
-                var trimmed = TrimMessagesAfterLastUserMessage(history);
-                if (trimmed > 0)
-                {
-                    _logger.LogInformation(
-                        "Session {SessionId}: trimmed {Count} stale message(s) after previous USER — the previous task died mid-run (token revoked, cancelled, crashed) so its partial work must not be replayed.",
-                        sessionId, trimmed);
-                }
-            }
-
-            if (history.Count > 0 && seedCount > 0 && ownership.WasReusedFromSideChannel)
-            {
-                _logger.LogInformation(
-                    "Session {SessionId}: seedHistory ignored — session reused and cached ChatHistory wins (seed had {SeedCount} messages).",
-                    sessionId, seedCount);
-            }
-
-            // Seeds are applied only to a brand-new, empty history. Entries with no role, empty
-            // content or an unknown role are skipped instead of failing the request.
-            if (isNew && history.Count == 0 && seedMessages is not null)
-            {
-                var seededCount = 0;
-                foreach (var msg in seedMessages)
-                {
-                    if (msg is null || string.IsNullOrWhiteSpace(msg.Role) || string.IsNullOrEmpty(msg.Content))
-                    {
-                        continue;
-                    }
-
-                    var role = msg.Role.ToLowerInvariant() switch
-                    {
-                        "user" => AuthorRole.User,
-                        "assistant" => AuthorRole.Assistant,
-                        "system" => AuthorRole.System,
-                        _ => (AuthorRole?)null
-                    };
-                    if (role is null)
-                    {
-                        _logger.LogWarning(
-                            "Session {SessionId}: seedHistory entry with unknown role '{Role}' — skipping (expected user|assistant|system).",
-                            sessionId, msg.Role);
-                        continue;
-                    }
-
-                    history.Add(new ChatMessageContent(role.Value, msg.Content));
-                    seededCount++;
-                }
-
-                _logger.LogInformation(
-                    "Session {SessionId}: seeded {Count} prior message(s) from orchestrator BD.",
-                    sessionId, seededCount);
-            }
-
-            // The run context is added once per kernel. After the first request it sits in
-            // kernel.Data, and later turns with other taskId or instanceId values leave it
-            // unchanged. An empty string is stored too, so the check runs again next time.
-            if (!kernel.Data.TryGetValue(RunContextDataKey, out var existingRunContext) || string.IsNullOrEmpty(existingRunContext as string))
-            {
-                var runContext = BuildAiCubeRunContext(taskId ?? string.Empty, instanceId);
-                if (!string.IsNullOrEmpty(runContext))
-                {
-                    history.AddSystemMessage(runContext);
-                    _logger.LogInformation(
-                        "Session {SessionId}: task context added (task={TaskId}, instanceId={InstanceId}).",
-                        sessionId, taskId ?? string.Empty, instanceId);
-                }
-
-                kernel.Data[RunContextDataKey] = runContext;
-            }
-
-            // This runs after the run context may already have been added. If the run context went
-            // in, the history is no longer empty, so the system sequence is skipped for that
-            // session.
-            if (isNew && history.Count == 0 && !string.IsNullOrWhiteSpace(_prompts.SystemSequence))
-            {
-                var prefix = _prompts.SystemSequenceInjected;
-                history.AddSystemMessage($"{prefix}\n\n{_prompts.SystemSequence}");
-            }
-
-            var remoteGenerations = await _assistant
-                .ListConfigurationGenerationsAsync(sessionId, token, ct)
-                .ConfigureAwait(false);
-            // When the remote configuration changed in a way that needs a rebuild, the cache
-            // resets the session and generations are not committed here. Otherwise only the
-            // generations that changed are committed.
-            var (assistantChangedReinit, assistantPromptChanged, assistantViewChanged) = _sessionCache.ReconcileAssistantConfigurationLifecycle(sessionId, remoteGenerations);
-            if (assistantChangedReinit)
-            {
-                _logger.LogInformation(
-                    "Session {SessionId}: AI Assistant configuration changed — Kernel rebuilt, ChatHistory reset (new server context), history_reset progress emitted.",
-                    sessionId);
-                await progress.WriteAsync(new ProgressEvent
-                {
-                    Type = "progress",
-                    Stage = "history_reset",
-                    Message = "AI Assistant configuration changed — started a fresh conversation.",
-                    SessionId = sessionId,
-                    Timestamp = DateTimeOffset.UtcNow,
-                }, ct).ConfigureAwait(false);
-            }
-            else
-            {
-                _sessionCache.CommitAssistantGenerations(sessionId, promptGenerationId: assistantPromptChanged ? remoteGenerations.PromptGenerationId : null, viewGenerationId: assistantViewChanged ? remoteGenerations.ViewGenerationId : null);
-            }
-
-            var settings = new OpenAIPromptExecutionSettings
-            {
-                ToolCallBehavior = ToolCallBehavior.AutoInvokeKernelFunctions,
-                MaxTokens = maxTokens > 0 ? maxTokens : DefaultMaxTokens,
-            };
-
-            if (kernel.Data.TryGetValue(RunContextDataKey, out var runContextObj) && runContextObj is string runContextText && !string.IsNullOrWhiteSpace(runContextText))
-            {
-                settings.ExtensionData ??= new Dictionary<string, object>();
-                settings.ExtensionData["run_context"] = runContextText.Trim();
-            }
-
-            if (_assistant.RemoteSystemPromptEnabled)
-            {
-                settings.ExtensionData ??= new Dictionary<string, object>();
-
-                var rootPrompt = (string.IsNullOrWhiteSpace(_prompts.RootSystemPrompt) ? PromptOptions.BuiltInRootSystemPrompt : _prompts.RootSystemPrompt)
-                                 + _prompts.AntiEchoSuffix;
-                if (!string.IsNullOrWhiteSpace(rootPrompt))
-                {
-                    settings.ExtensionData[RootPromptExtensionKey] = rootPrompt.Trim();
-                }
-
-                if (AssistantOptions.IsValidGeneration(remoteGenerations.PromptGenerationId))
-                {
-                    settings.ExtensionData["prompt_generation_id"] = remoteGenerations.PromptGenerationId;
-                }
-
-                if (AssistantOptions.IsValidGeneration(remoteGenerations.ViewGenerationId))
-                {
-                    settings.ExtensionData["assistant_view_generation_id"] = remoteGenerations.ViewGenerationId;
-                }
-            }
-
-            // Models matching o<digit> or gpt-N with N >= 5 are always sent 1.0. Otherwise the
-            // caller's value is used only when it falls in (0, 1]; 0 or anything out of range
-            // leaves the service default.
-            if (IsWithoutTemperature(modelId))
-            {
-                settings.Temperature = 1.0;
-            }
-            else if (temperature > 0 && temperature <= 1.0)
-            {
-                settings.Temperature = temperature;
-            }
-
-            // The local source is linked with the caller's token, so either one can cancel. It is
-            // registered under the session id so the same session can be cancelled from elsewhere.
-            var createdCts = new CancellationTokenSource();
-            var composedCts = CancellationTokenSource.CreateLinkedTokenSource(createdCts.Token, ct);
-            _activeSessions[sessionId] = composedCts;
-            try
-            {
-                history.AddUserMessage(userMessage);
-
-                string result;
-                long? totalInputTokens = null, totalOutputTokens = null, totalTokenCount = null;
-
-                // With no progress listener there is no streaming: one call is made with retry,
-                // and token counts come from the response metadata under either naming.
-                if (progress is NullProgressChannel)
-                {
-                    var response = await WithRetryAsync(
-                        () => chatService.GetChatMessageContentAsync(history, settings, kernel, composedCts.Token),
-                        composedCts.Token).ConfigureAwait(false);
-
-                    result = response.Content ?? string.Empty;
-
-                    var metadata = response.Metadata;
-                    totalInputTokens = ConvertToLong(metadata?.GetValueOrDefault("PromptTokens")
-                                                     ?? metadata?.GetValueOrDefault("InputTokens"));
-                    totalOutputTokens = ConvertToLong(metadata?.GetValueOrDefault("CompletionTokens")
-                                                      ?? metadata?.GetValueOrDefault("OutputTokens"));
-                    totalTokenCount = ConvertToLong(metadata?.GetValueOrDefault("TotalTokens"));
-                }
-                else
-                {
-                    var imageBudget = _orchestrator.SendDiagramImagesToModel
-                        ? Math.Max(0, _orchestrator.MaxImagesPerStep)
-                        : 0;
-                    var pendingImages = imageBudget > 0
-                        ? DiagramImageFilter.Drain(kernel.Data, imageBudget)
-                        : Array.Empty<DiagramImage>();
-
-                    // When diagram images are queued, that pass replaces the plain stream for this
-                    // turn. If the model rejects the images, the pass returns a null result that
-                    // is passed on to EmitVerdict handling.
-                    if (pendingImages.Count > 0)
-                    {
-                        (result, totalInputTokens, totalOutputTokens, totalTokenCount) =
-                            await RunDiagramImagePassAsync(
-                                chatService, kernel, history, settings, pendingImages, progress, sessionId, composedCts.Token)
-                            .ConfigureAwait(false);
-                    }
-                    else
-                    {
-                        (result, totalInputTokens, totalOutputTokens, totalTokenCount) =
-                            await StreamWithLlmThinkingAsync(
-                                chatService, kernel, history, settings, progress, sessionId, composedCts.Token,
-                                emitAgentSteps: true, maxSteps: maxSteps)
-                            .ConfigureAwait(false);
-                    }
-                }
-
-                // A step-limit notice stored by the invocation filter overrides whatever text the
-                // model produced.
-                if (kernel.Data.TryGetValue(StepLimitNoticeDataKey, out var stepNoticeObj)
-                    && stepNoticeObj is string stepNotice
-                    && !string.IsNullOrWhiteSpace(stepNotice))
-                {
-                    result = stepNotice;
-                }
-
-                result = CanonicalizeVerdictLine(EnsureVerdictLine(result, userMessage));
-
-                _eventLog?.Log(sessionId, new SessionCompletionEvent(
-                    Timestamp: DateTimeOffset.UtcNow,
-                    Stage: "session_completion",
-                    SessionId: sessionId,
-                    OrchestratorMode: mode.ToString(),
-                    InputTokens: totalInputTokens,
-                    OutputTokens: totalOutputTokens,
-                    TotalTokens: totalTokenCount,
-                    Result: result));
-
-                if (ownership.IsPersistent)
-                {
-                    _assistant.ScheduleRecentDialogCaptureNow(sessionId, userMessage, result, token, kernel);
-                    if (_sessionCache.TryMarkLongTermExtractionDue(sessionId, out _))
-                    {
-                        _assistant.ScheduleRecentDialogCaptureNow(sessionId, null, null, token, kernel);
-                        _logger.LogInformation("Session {SessionId}: pool-owned AI Cube response finished — scheduled aicube.captureConversationNow.", sessionId);
-                    }
-                }
-                else
-                {
-                    _assistant.ScheduleRecentDialogCaptureAndConsolidate(sessionId, userMessage, result, token, kernel);
-                }
-                return result;
-            }
-            catch (OperationCanceledException)
-            {
-                throw;
-            }
-            catch (Exception ex)
-            {
-                // Any other failure also discards a persistent session, so a half-finished history
-                // is not kept for the next turn.
-                disposeSessionAfter = true;
-                var errorMarker = ZenvalorAiModelSelector.BuildErrorMarker(NextErrorId());
-                await WriteErrorProgressAsync(progress, sessionId, errorMarker, ex.Message).ConfigureAwait(false);
-                throw new ApiResponseException(StatusCodes.Status500InternalServerError, BuildClientFacingErrorMessage(errorMarker, ex));
-            }
-            finally
-            {
-                // Cleanup order: the side-channel snapshot is consumed, the session is disposed if
-                // needed, and the session is deregistered before its token sources are disposed,
-                // so no one cancels a disposed source.
-                if (ownership.WasReusedFromSideChannel)
-                {
-                    _sessionCache.ConsumeSideChannelSnapshot(sessionId);
-                }
-                if (disposeSessionAfter)
-                {
-                    await DisposeOneShotSessionAsync(sessionId).ConfigureAwait(false);
-                }
-                _activeSessions.TryRemove(sessionId, out _);
-                composedCts.Dispose();
-                createdCts.Dispose();
-                }
-            }
-            finally
-            {
-                ownership.Dispose();
-            }
-        }
-
-        private async Task<(string Content, long? Input, long? Output, long? Total)> RunDiagramImagePassAsync(
+        private async Task<(string? Reply, long? PromptTokens, long? CompletionTokens, long? TotalTokens)> RunDiagramImagePassAsync(
             IChatCompletionService chatService,
             Kernel kernel,
             ChatHistory history,
@@ -937,7 +612,7 @@ namespace CyneRex.AI.Orchestrator
                 {
                     _logger.LogWarning("Transient error on attempt {Attempt}: {Type}: {Message}",
                         attempt, ex.GetType().Name, ex.Message);
-                    if (attempt == TransientMaxAttempts)
+                    if (attempt == MaxRetries)
                         throw;
                     // The delay doubles with each attempt: base, then 2×base, then 4×base. The
                     // last attempt rethrows instead of waiting.
@@ -947,7 +622,7 @@ namespace CyneRex.AI.Orchestrator
                 {
                     _logger.LogWarning("HTTP error (transient) on attempt {Attempt}: {Code}",
                         attempt, httpEx.StatusCode);
-                    if (attempt == TransientMaxAttempts)
+                    if (attempt == MaxRetries)
                         throw;
                     await Task.Delay(TransientBaseDelay * (1 << (attempt - 1)), ct).ConfigureAwait(false);
                 }

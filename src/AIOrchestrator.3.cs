@@ -7,7 +7,6 @@ using Microsoft.Extensions.Logging;
 using CyneRex.AI.Orchestrator.Configuration;
 using CyneRex.AI.Orchestrator.Infrastructure;
 using CyneRex.AI.Orchestrator.Infrastructure.Interfaces;
-using CyneRex.AI.Orchestrator.Infrastructure.Events;
 using CyneRex.AI.Orchestrator.Models;
 using ModelContextProtocol.Client;
 

@@ -25,14 +25,16 @@ public partial class AIOrchestrator
         double             temperature       = 0,
         int                maxTokens         = 0,
         IEnumerable<SeedMessageDto>? seedMessages = null,
-        // MCP endpoint list from extension settings. Keyed by logicalName, each val is a full SSE URL.
-        IReadOnlyDictionary<string, string>? mcpEndpoints = null,
+        // MCP endpoint list from the request, each a full server URL.
+        IEnumerable<string>? mcpEndpoints = null,
         // Step budget for the agent loop. 0/negative = no cap.
         int                maxSteps          = 0,
         // AiCube run identity (0/empty when not applicable). Used only in AiCube mode.
         string?            taskId            = null,
         int                instanceId        = 0,
-        string?            uowId             = null)
+        string?            uowId             = null,
+        // API token for the model endpoint, passed through to the session kernel factory.
+        string?            apiToken          = null)
     {
         // Linking lets a per-session cancel, via the entry stored in the active session map, stop
         // this turn independently of the caller's token.
@@ -45,9 +47,9 @@ public partial class AIOrchestrator
         SessionKernelInfo? kernelInfo = null;
         try
         {
-        // The caller's token, not the linked one, is passed to kernel creation, so a session
-        // cancel issued during creation does not interrupt it.
-        kernelInfo = await _kernelFactory.GetOrRebuildKernelAsync(sessionId, modelId, cancellationToken, serverEndpoint).ConfigureAwait(false);
+        // The request's API token goes to kernel creation; a changed token alone does not rebuild
+        // a cached kernel.
+        kernelInfo = await _kernelFactory.GetOrRebuildKernelAsync(sessionId, modelId, apiToken, serverEndpoint).ConfigureAwait(false);
         var kernel     = kernelInfo.Kernel;
         // Set per turn so tool callbacks stream progress to this caller; cleared in the finally
         // block.
@@ -194,7 +196,7 @@ public partial class AIOrchestrator
 
         // Agent and AiCube always have tools; Assistant has them unless its tools mode is
         // disabled.
-        var toolsEnabled = mode != OrchestratorMode.Assistant || _assistant.ToolsMode != AssistantToolsMode.Disabled;
+        var toolsEnabled = mode != OrchestratorMode.Assistant || _assistant.ToolsMode != AssistantToolsMode.None;
         // Read-only marker for Assistant mode when its tools are limited to read-only access.
         var readOnlyMode = mode == OrchestratorMode.Assistant && _assistant.ToolsMode == AssistantToolsMode.ReadOnly;
 
@@ -287,7 +289,7 @@ public partial class AIOrchestrator
         var turnStopwatch = Stopwatch.StartNew();
         var chatService   = kernel.GetRequiredService<IChatCompletionService>();
         var (agentResponse, promptTokens, completionTokens, totalTokens) =
-            await StreamWithLlmThinkingAsync(chatService, kernel, history, executionSettings, progress, sessionId, token, stageSessionStart: mode == OrchestratorMode.AiCube, maxSteps: maxSteps > 0 ? maxSteps : null).ConfigureAwait(false);
+            await StreamWithLlmThinkingAsync(chatService, kernel, history, executionSettings, progress, sessionId, token, emitAgentSteps: mode == OrchestratorMode.AiCube, maxSteps: maxSteps > 0 ? maxSteps : null).ConfigureAwait(false);
 
         // Diagram images written during this turn are sent to the model in a follow-up vision pass.
         var pendingImages = DiagramImageFilter.TakePending(kernel);

@@ -471,6 +471,10 @@ public partial class AIOrchestrator
     /// </summary>
     private const int MaxRetries = 3;
     /// <summary>
+    /// Delay in milliseconds before the first retry of a transient failure; it doubles per attempt.
+    /// </summary>
+    private const int TransientBaseDelay = 500;
+    /// <summary>
     /// Minimum length in characters for text to count as model thinking. Anything shorter than 8
     /// characters falls below this bar.
     /// </summary>

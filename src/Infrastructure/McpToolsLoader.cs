@@ -24,13 +24,13 @@ internal partial class McpToolsLoader : IMcpToolsLoader
         _logger = _loggerFactory.CreateLogger<McpToolsLoader>();
     }
 
-    public async Task<IReadOnlyList<IMcpClient>> LoadAsync(
+    public async Task<IReadOnlyList<McpClient>> LoadAsync(
         Kernel kernel,
         IEnumerable<string> mcpEndpoints,
         CancellationToken ct,
         IReadOnlyDictionary<string, string>? connectionHeaders = null)
     {
-        var createdClients = new List<IMcpClient>();
+        var createdClients = new List<McpClient>();
 
         try
         {
@@ -64,14 +64,14 @@ internal partial class McpToolsLoader : IMcpToolsLoader
 
                 var transport = new HttpClientTransport(options);
 
-                IMcpClient mcpClient;
+                McpClient mcpClient;
                 try
                 {
                     // The timeout bounds only the handshake; linking the caller's ct
                     // means a Cancel click still aborts immediately.
                     using var connectCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
                     connectCts.CancelAfter(McpConnectTimeout);
-                    mcpClient = await McpClientFactory.CreateAsync(transport, cancellationToken: connectCts.Token)
+                    mcpClient = await McpClient.CreateAsync(transport, cancellationToken: connectCts.Token)
                         .ConfigureAwait(false);
                     _logger.LogInformation("Connected to MCP server: {Endpoint}", endpoint);
                 }

@@ -15,7 +15,7 @@ public sealed class SessionKernelInfo
     /// Settable because the clients are loaded after the kernel is built; whoever sets this hands
     /// disposal to the factory.
     /// </summary>
-    public IReadOnlyList<IMcpClient>? McpClients { get; set; }
+    public IReadOnlyList<McpClient>? McpClients { get; set; }
     public required string ModelId { get; init; }
     public required string ServerEndpoint { get; init; }
     public required ProgressChannelHolder ProgressHolder { get; init; }

@@ -14,7 +14,7 @@ namespace CyneRex.AI.Orchestrator.Infrastructure.Interfaces
         /// X-Z-Conn-Id и по нему в конфигурации MCP (заголовок X-Zenvalor-Project-Path: zz.dataTables.default.conn.{{$cfg:X-Z-Conn-Id}})
         /// подбирать нужный проект DataTables.
         /// </summary>
-        Task<IReadOnlyList<IMcpClient>> LoadAsync(
+        Task<IReadOnlyList<McpClient>> LoadAsync(
             Kernel kernel,
             IEnumerable<string> mcpEndpoints,
             CancellationToken ct,
