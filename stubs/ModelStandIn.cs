@@ -2,7 +2,8 @@
 // server-sent chunks. The reply is computed from the request: each "CALL <ToolName> <json>" line
 // of the last user message becomes one tool call per round, in order; once every call has its
 // result, the other lines of the message come back, then one "<ToolName>: <result>" line per
-// result. A last user message with images is answered with their count and MIME types.
+// result. A round that calls a tool says so first in a "[think] Calling <ToolName>." line. A last
+// user message with images is answered with their count and MIME types.
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -57,17 +58,15 @@ internal static partial class ModelStandIn
             JsonArray Delta(JsonObject delta, string? finishReason = null) =>
                 new(new JsonObject { ["index"] = 0, ["delta"] = delta, ["finish_reason"] = finishReason });
 
+            // The role comes in the first chunk only, the text line by line after it.
+            await Send(Delta(new JsonObject { ["role"] = "assistant", ["content"] = "" }));
+            var lines = content.Split('\n');
+            for (var i = 0; i < lines.Length; i++)
+                await Send(Delta(new JsonObject { ["content"] = lines[i] + (i < lines.Length - 1 ? "\n" : "") }));
             if (toolCall is not null)
             {
                 toolCall["index"] = 0;
-                await Send(Delta(new JsonObject { ["role"] = "assistant", ["tool_calls"] = new JsonArray(toolCall) }));
-            }
-            else
-            {
-                // Line by line, so the caller sees the text arrive in pieces.
-                var lines = content.Split('\n');
-                for (var i = 0; i < lines.Length; i++)
-                    await Send(Delta(new JsonObject { ["role"] = "assistant", ["content"] = lines[i] + (i < lines.Length - 1 ? "\n" : "") }));
+                await Send(Delta(new JsonObject { ["tool_calls"] = new JsonArray(toolCall) }));
             }
             await Send(Delta(new JsonObject(), finish));
             await Send([], usage);
@@ -104,7 +103,7 @@ internal static partial class ModelStandIn
             var (name, arguments) = calls[results.Count];
             var advertised = tools?.Select(t => (string?)t?["function"]?["name"])
                 .FirstOrDefault(n => n is not null && n.EndsWith("-" + name, StringComparison.Ordinal));
-            return ("", new JsonObject
+            return ($"[think] Calling {name}.", new JsonObject
             {
                 ["id"] = $"call_{lastUser}_{results.Count}",
                 ["type"] = "function",

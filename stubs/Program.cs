@@ -1,5 +1,5 @@
 // Stand-in entry point: starts the model endpoint and the Project and Browser MCP stand-ins on
-// 127.0.0.1 (ports: --ModelPort, --ProjectPort, --BrowserPort) and serves until Ctrl+C.
+// 127.0.0.1 (ports: --ModelPort, --ProjectPort, --BrowserPort) and serves until Ctrl+C or SIGTERM.
 using CyneRex.AI.StandIns;
 using Microsoft.Extensions.Configuration;
 
@@ -10,6 +10,4 @@ await using var servers = await StandInServers.StartAsync(
     config.GetValue("BrowserPort", 6108));
 
 Console.WriteLine($"[StandIns] model http://127.0.0.1:{servers.ModelPort}  project MCP http://127.0.0.1:{servers.ProjectPort}/  browser MCP http://127.0.0.1:{servers.BrowserPort}/");
-var stop = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-await stop.Task;
+await servers.WaitForShutdownAsync();

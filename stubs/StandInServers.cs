@@ -72,6 +72,9 @@ public sealed class StandInServers : IAsyncDisposable
         return app;
     }
 
+    /// <summary>Completes when a server stops, as all do on Ctrl+C or SIGTERM.</summary>
+    public Task WaitForShutdownAsync() => Task.WhenAny(_apps.Select(app => app.WaitForShutdownAsync()));
+
     public async ValueTask DisposeAsync()
     {
         foreach (var app in _apps)

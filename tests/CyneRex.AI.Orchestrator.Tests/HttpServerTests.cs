@@ -15,5 +15,9 @@ public class HttpServerTests
 
         Assert.Equal(HttpStatusCode.NotFound, (await host.Client.GetAsync("agent/chat")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await host.Client.PostAsync("nope", new StringContent("{}"))).StatusCode);
+
+        var failed = await host.Client.PostAsync("agent/chat", new StringContent("null"));
+        Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
+        Assert.Contains("\"success\":false", await failed.Content.ReadAsStringAsync());
     }
 }
