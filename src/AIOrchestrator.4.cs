@@ -39,8 +39,8 @@ public partial class AIOrchestrator
         // Linking lets a per-session cancel, via the entry stored in the active session map, stop
         // this turn independently of the caller's token.
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        // A second concurrent turn on the same session id replaces this entry, and the finally
-        // block of either turn then removes the other's registration.
+        // A second concurrent turn on the same session id replaces this entry; the finally block
+        // removes the entry only while it is still this turn's own.
         _activeSessions[sessionId] = linked;
         var token = linked.Token;
 
@@ -419,7 +419,7 @@ public partial class AIOrchestrator
         {
             // Runs on success, refusal, cancellation and failure alike, so the session is always
             // unregistered and the progress channel detached.
-            _activeSessions.TryRemove(sessionId, out _);
+            _activeSessions.TryRemove(new KeyValuePair<string, CancellationTokenSource>(sessionId, linked));
             if (kernelInfo is not null)
                 kernelInfo.ProgressHolder.Current = null; // Detach — no dangling progress reference between turns
 

@@ -414,14 +414,14 @@ public partial class AIOrchestrator
     /// Format string for the hint added after repeated DOM reads. {0} is the only placeholder, for
     /// the call count. Any literal brace added to this text must be doubled ({{ or }}), or
     /// string.Format will throw. The text starts with two newlines, which separate it from whatever
-    /// content it is appended to. It offers exactly two routes, recording or AddAction, matching
-    /// the agent prompt's routes.
+    /// content it is appended to. It offers exactly two routes, matching the agent prompt's: record
+    /// the element interactions, or AddAction only the non-element cubes.
     /// </summary>
     internal const string DomTextLoopHintFormat =
         "\n\n[orchestrator hint: {0} GetDomText calls in a row this turn without committing any cube (no SetRecording and no AddAction yet). Reading more DOM won't write anything to the project — interactions in the live browser don't survive the chat session. " +
         "Pick a route NOW: " +
         "(A) SetRecording(true) and drive Browser MCP — recording will capture cubes automatically, OR " +
-        "(B) call AddAction with the selectors you've already seen. " +
+        "(B) if this part needs no page element, AddAction the non-element cubes (StartInstance, Navigate, Pause) — never hand-build an element cube from the selectors you've seen. " +
         "If you genuinely cannot find what you need on this page, ASK THE USER — do not switch to a different site on your own.]";
     /// <summary>
     /// Key for the chat session id.
@@ -562,7 +562,7 @@ public partial class AIOrchestrator
         0. Request contains a locate/find phrase AND an action verb ("найди поле и введи", "find field and type", "нажми на кнопку", "tap the button") → BUILD — regardless of the word "найди", and regardless of whether that element is on the screen RIGHT NOW.
         1. Vague / no concrete app, action, OR data ("автоматизируй всё", "сделай проект", "настрой как надо") → UNCLEAR. Ask exactly ONE question. End turn. THE BAR IS "NO CONCRETE ACTION AT ALL", NOT "SOME VALUES ARE MISSING": a request that names even ONE concrete operation is out of this row, and a request that names TWO OR MORE ("создай устройство, задай прокси и IMEI, запусти и открой google.com") is NEVER UNCLEAR — it is the STRONGEST possible BUILD signal, because the user has already specified the whole chain. Unspecified parameter VALUES (which Android version, which name, which proxy, which IMEI) do not move a request into this row; see row 6.
         2. Points at an EXISTING cube to fix/tweak/parameterize, OR edits C# INSIDE an existing cube ("добавь фильтр в кубик парсинга"), OR asks to DELETE/clear an existing PROJECT entity — a cube, list, table or variable ("удали таблицу users") → EDIT. Deletion of a project entity is editing what exists — NOT BUILD — and ALWAYS triggers the DESTRUCTIVE-GATE, because it takes effect immediately.
-           NOT this row: deleting or wiping a DEVICE or an APP («удали устройство old_device», «удали приложение Chrome», «сделай factory reset», «очисти данные Instagram»). Those are device operations that need a CUBE, so they are row 5 / BUILD, and the gate does not apply at build time (rule 5). The test is what the request destroys: a project entity → EDIT + gate; something on the device → BUILD a cube that will do it at F5.
+           NOT this row: deleting or wiping a DEVICE or an APP («удали устройство old_device», «удали приложение Chrome», «сделай factory reset», «очисти данные Instagram»). Those are device operations that need a CUBE, so they are row 5 / BUILD, and the gate does not apply at build time (rule 5) — except deleting the device itself, which rule 5(b) gates: ask, END THE TURN, add the cube only after «да». The test is what the request destroys: a project entity → EDIT + gate; something on the device → BUILD a cube that will do it at F5.
         3. (RECORD route is RESERVED and NOT currently used — nothing routes to RECORD right now. Treat every device interaction as BUILD.)
         4. Asks to ADD a NEW cube/list/table/variable/logic — INCLUDING "добавь паузу/условие/кубик X после/между/перед Y" → BUILD. Adjacent existing cubes do NOT turn an "add" into EDIT. The verb "добавь/add" = BUILD.
         5. Asks for a device-LIFECYCLE or device-HARDWARE operation — create / clone / import / export / delete a device, factory reset, screen resolution, timezone, CPU count, RAM size — OR names a GATED PRODUCT CAPABILITY (LSPosed / Xposed / module backup-restore, real-phone fingerprint settings) → BUILD, but the FIRST tool calls are GetProjectInfo (read `isRealPhone`) and FindActions for that capability. Catalog has the action → build it normally. Catalog does NOT have it, in EITHER direction — an emulator-only action in a RealPhone project, or a RealPhone-only one (the whole DroidLSPosed category, GenerateDevice, SetGSF/SetDRM/SetBluetooth/SetSerialNumber/SetWebViewAccess) in an emulator project → HARD CORE rule 12 refusal, and NO substitute cube. If this operation is one link of a longer chain, this row does NOT end the turn: apply row 6 to the rest.

@@ -123,10 +123,15 @@ public class OrchestratorRequestHandler
             // 499 is a nonstandard status for a cancelled request; no body is written.
             resp.StatusCode = 499;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!resp.SendChunked)
         {
             await WriteAsync(resp, (int)HttpStatusCode.InternalServerError,
                 new OrchestratorResponse { Success = false, ErrorMessage = ex.Message }, ct);
+        }
+        catch (Exception)
+        {
+            // A stream has already sent its 200 headers, so a failed write (the client is gone)
+            // only ends the response.
         }
         finally
         {

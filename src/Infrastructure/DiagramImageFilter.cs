@@ -28,6 +28,12 @@ internal sealed class DiagramImageFilter : IAutoFunctionInvocationFilter
     /// </summary>
     internal const string StrippedPlaceholder = "omitted here and attached to the conversation as a picture instead";
 
+    /// <summary>
+    /// What is left in the image's place when the per-turn cap is already reached and the image
+    /// is dropped.
+    /// </summary>
+    internal const string DroppedPlaceholder = "omitted here and not attached: the limit of pictures for this turn is reached";
+
     private readonly ILogger _logger;
     private readonly int _maxPerTurn;
 
@@ -91,15 +97,16 @@ internal sealed class DiagramImageFilter : IAutoFunctionInvocationFilter
 
         var pending = GetOrCreatePending(context.Kernel);
         // Over the cap the image is dropped, but the base64 is still stripped below, so the result
-        // shrinks either way.
-        if (pending.Count >= _maxPerTurn)
+        // shrinks either way; its placeholder then says that no picture follows.
+        var dropped = pending.Count >= _maxPerTurn;
+        if (dropped)
             _logger.LogInformation("Session already holds {Count} diagram renders this turn; dropping this one from the image pass.", pending.Count);
         else
             pending.Add(new DiagramImage(bytes, mime, Describe(body)));
 
         // The structured part of the result stays; the base64 is replaced so the pixels are
         // not paid for as text as well.
-        context.Result = new FunctionResult(context.Function, Restrip(doc.RootElement));
+        context.Result = new FunctionResult(context.Function, Restrip(doc.RootElement, dropped ? DroppedPlaceholder : StrippedPlaceholder));
 
         _logger.LogInformation(
             "Lifted a {Bytes}-byte diagram render out of the tool result ({Chars} chars of base64 withheld from the model).",
@@ -108,13 +115,13 @@ internal sealed class DiagramImageFilter : IAutoFunctionInvocationFilter
 
     /// <summary>
     /// Re-serialises the result with its <c>imageBase64</c> value replaced by
-    /// <see cref="StrippedPlaceholder"/>.
+    /// <paramref name="placeholder"/>.
     ///
     /// <para>Re-serialised rather than string-replaced: the one thing this filter must not do is
     /// produce invalid JSON to save a few tokens. Every other property is copied through
     /// unchanged.</para>
     /// </summary>
-    private static string Restrip(JsonElement root)
+    private static string Restrip(JsonElement root, string placeholder)
     {
         // The writer is disposed, which flushes it, before the buffer is read.
         var buffer = new MemoryStream();
@@ -130,7 +137,7 @@ internal sealed class DiagramImageFilter : IAutoFunctionInvocationFilter
                     foreach (var inner in property.Value.EnumerateObject())
                     {
                         if (inner.NameEquals(ImageBase64Property))
-                            writer.WriteString(inner.Name, StrippedPlaceholder);
+                            writer.WriteString(inner.Name, placeholder);
                         else
                             inner.WriteTo(writer);
                     }
@@ -156,8 +163,8 @@ internal sealed class DiagramImageFilter : IAutoFunctionInvocationFilter
             ? m.GetString()
             : null;
         // A missing or non-integer size gives 0, which drops the pixel size from the caption.
-        var width = body.TryGetProperty("width", out var w) && w.TryGetInt32(out var wi) ? wi : 0;
-        var height = body.TryGetProperty("height", out var h) && h.TryGetInt32(out var hi) ? hi : 0;
+        var width = body.TryGetProperty("width", out var w) && w.ValueKind == JsonValueKind.Number && w.TryGetInt32(out var wi) ? wi : 0;
+        var height = body.TryGetProperty("height", out var h) && h.ValueKind == JsonValueKind.Number && h.TryGetInt32(out var hi) ? hi : 0;
 
         var scope = string.Equals(mode, "Visible", StringComparison.OrdinalIgnoreCase)
             ? "the part of the schema the user has on screen right now"

@@ -75,10 +75,10 @@ internal partial class McpToolsLoader : IMcpToolsLoader
                         .ConfigureAwait(false);
                     _logger.LogInformation("Connected to MCP server: {Endpoint}", endpoint);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!ct.IsCancellationRequested)
                 {
                     // An unreachable server is skipped so the remaining endpoints still load;
-                    // cancellation of ct lands here too and is swallowed rather than rethrown.
+                    // cancellation of ct goes on to the outer catch, which disposes and rethrows.
                     _logger.LogWarning("MCP server unavailable — {Endpoint}. Error: {Error}", endpoint, ex.Message);
                     continue;
                 }

@@ -37,7 +37,8 @@ public sealed class OrchestratorEventLog : IDisposable
     private readonly ILogger _logger;
 
     /// <summary>
-    /// Ordinal keys: session ids that differ only in case get separate writers and files.
+    /// Keyed by sanitized file name, ordinal: session ids that differ only in case get separate
+    /// writers and files.
     /// </summary>
     private readonly ConcurrentDictionary<string, SessionWriter> _writers = new(StringComparer.Ordinal);
     private int _disposed;
@@ -81,25 +82,27 @@ public sealed class OrchestratorEventLog : IDisposable
     {
         if (!_enabled || string.IsNullOrWhiteSpace(sessionId))
             return;
-        // Read-only check of the disposed flag; a write racing with Dispose is still stopped by
-        // SessionWriter's own disposed flag.
-        if (Interlocked.CompareExchange(ref _disposed, 0, 0) != 0)
-            return;
-
         try
         {
-            // GetOrAdd may run the factory twice under contention, and a losing SessionWriter
-            // keeps an open file handle.
-            var writer = _writers.GetOrAdd(sessionId, sid =>
+            SessionWriter writer;
+            // Taken with Dispose, so the factory runs once per file and never after Dispose.
+            lock (_writers)
             {
-                // Two ids differing only in invalid characters, such as "a/b" and "a:b", sanitize
-                // to the same file name "a_b.log".
-                var path = Path.Combine(_logDirectory, Sanitize(sid) + ".log");
+            // The disposed flag is checked under the lock, so no writer is added after Dispose.
+            if (Interlocked.CompareExchange(ref _disposed, 0, 0) != 0)
+                return;
+
+            // Keyed by file name: two ids differing only in invalid characters, such as "a/b" and
+            // "a:b", sanitize to the same file name "a_b.log" and share its writer.
+            writer = _writers.GetOrAdd(Sanitize(sessionId), name =>
+            {
+                var path = Path.Combine(_logDirectory, name + ".log");
                 return new SessionWriter(
                     path,
                     maxFileSizeBytes: _options.MaxFileSizeMB > 0 ? _options.MaxFileSizeMB * 1024L * 1024L : 0,
                     maxFileCount: Math.Max(0, _options.MaxFileCount));
             });
+            }
 
             writer.Write(FormatEvent(record));
         }
@@ -111,6 +114,8 @@ public sealed class OrchestratorEventLog : IDisposable
 
     public void Dispose()
     {
+        lock (_writers)
+        {
         if (Interlocked.Exchange(ref _disposed, 1) != 0)
             return;
 
@@ -119,6 +124,7 @@ public sealed class OrchestratorEventLog : IDisposable
             try { writer.Dispose(); } catch { }
         }
         _writers.Clear();
+        }
     }
 
     /// <summary>

@@ -61,8 +61,8 @@ public class OrchestratorKernelFactory : IKernelFactory
         // read-only contract. MUST be first of all function-invocation filters: otherwise a filter
         // that runs before it (e.g. IterationLimitFilter) executes before the read-only decision.
         kernel.AutoFunctionInvocationFilters.Add(new AssistantReadOnlyFilter(_logger));
-        // Binds model-supplied projectName/elementGuid to the dispatched instance. MUST be second:
-        // it rewrites snapshotPath, and the read-only filter has to see that final value.
+        // Binds the model-supplied instanceId to the dispatched instance. Second: the read-only
+        // filter judges the tool name alone, so it needs none of the rewritten arguments.
         kernel.AutoFunctionInvocationFilters.Add(new InstanceBindingFilter(_logger));
         // Fold at most N rendered diagrams into the ORIGINAL tool result. Runs before
         // ToolInvocationLoggingFilter so the streamed progress event reports the size

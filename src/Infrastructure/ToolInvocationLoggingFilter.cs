@@ -116,7 +116,7 @@ internal sealed class ToolInvocationLoggingFilter : IAutoFunctionInvocationFilte
                     Type = "progress",
                     Stage = "error",
                     StepId = stepId,
-                    Message = BuildStartLabel(functionName) + " failed: " + ex.Message,
+                    Message = BuildStartLabel(functionName) + " failed: " + AgentProgressText.RedactSecrets(ex.Message),
                     PluginName = pluginName,
                     FunctionName = functionName,
                     StepNumber = stepNumber,
@@ -161,7 +161,7 @@ internal sealed class ToolInvocationLoggingFilter : IAutoFunctionInvocationFilte
             if (!failed && isDomRead && consecutiveDomText >= 5 && !HasUsedAnyCommitToolThisTurn(context.Kernel, statKey))
             {
                 // Soft hint appended to the tool result: nothing has been committed to the project yet.
-                var hint = $"\n\n[orchestrator hint: {consecutiveDomText} GetDomText calls in a row this turn without committing any cube (no SetRecording and no AddAction yet). Reading more DOM won't write anything to the project — interactions in the live browser don't survive the chat session. Pick a route NOW: (A) SetRecording(true) and drive Browser MCP — recording will capture cubes automatically, OR (B) call AddAction with the selectors you've already seen. If you genuinely cannot find what you need on this page, ASK THE USER — do not switch to a different site on your own.]";
+                var hint = string.Format(AIOrchestrator.DomTextLoopHintFormat, consecutiveDomText);
                 // Replacing the result appends the hint to what the model receives for this call;
                 // it does not alter the logged result length above.
                 var prev = context.Result?.ToString() ?? string.Empty;

@@ -65,8 +65,9 @@ internal static class ToolResultHistoryPruner
             if (message.Role != AuthorRole.Tool)
                 continue;
 
-            string? originalText = null;
-            string? functionName = null;
+            // Each pruned text with its function name, so the Content check below can tell
+            // whether it is the same payload as any pruned item.
+            var prunedTexts = new Dictionary<string, string?>();
             for (int i = 0; i < message.Items.Count; i++)
             {
                 if (message.Items[i] is not FunctionResultContent fr) continue;
@@ -84,11 +85,7 @@ internal static class ToolResultHistoryPruner
                 pruned++;
                 freedChars += text.Length;
                 items.Add(new PrunedResult(fr.FunctionName ?? "(unknown)", text.Length));
-
-                // Remembers the last pruned text so the Content check below can tell whether it is
-                // the same payload.
-                originalText = text;
-                functionName = fr.FunctionName;
+                prunedTexts[text] = fr.FunctionName;
             }
 
             // Safety net for role=tool messages whose result lives in Content rather than in a
@@ -96,9 +93,7 @@ internal static class ToolResultHistoryPruner
             // from an item, it was already counted above and must not be reported twice.
             if (NeedsPruning(message.Content, thresholdChars))
             {
-                // Only the last pruned item is compared, so Content equal to an earlier pruned
-                // item in the same message would be counted again.
-                bool countedElsewhere = originalText == message.Content;
+                bool countedElsewhere = prunedTexts.TryGetValue(message.Content!, out var functionName);
                 if (!countedElsewhere)
                 {
                     freedChars += message.Content!.Length;

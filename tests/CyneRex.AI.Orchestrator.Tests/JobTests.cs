@@ -60,7 +60,8 @@ public class JobTests(JobsFixture jobs)
 
         var domReads = string.Join("\n", Enumerable.Repeat("CALL GetDomText {\"instanceId\":1,\"tagFilter\":\"p\"}", 5));
         var hinted = await jobs.ReplyAsync("agent/chat", jobs.Request("agent-dom", domReads));
-        Assert.Single(hinted.Split('\n'), line => line.Contains("[orchestrator hint: 5 GetDomText calls in a row"));
+        var hint = Assert.Single(hinted.Split('\n'), line => line.Contains("[orchestrator hint: 5 GetDomText calls in a row"));
+        Assert.DoesNotContain("AddAction with the selectors", hint);
 
         var before = jobs.StandIns.Model.LastMessages;
         var stale = await jobs.ReplyAsync("agent/chat", jobs.Request("agent-stale", "продолжай"));

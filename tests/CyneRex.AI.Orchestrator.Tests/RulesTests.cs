@@ -118,6 +118,23 @@ public class RulesTests
     }
 
     [Fact]
+    public async Task ToolInvocationLoggingFilterRedactsFailures()
+    {
+        var channel = System.Threading.Channels.Channel.CreateUnbounded<ProgressEvent>();
+        var filter = new ToolInvocationLoggingFilter(NullLogger.Instance, new ProgressChannelHolder { Current = new ChannelProgressSink(channel.Writer) });
+        var function = Tool("GetTables", () => "");
+        var context = new AutoFunctionInvocationContext(new Kernel(), function, new FunctionResult(function), new ChatHistory(), new ChatMessageContent()) { Arguments = [] };
+
+        await Assert.ThrowsAsync<TimeoutException>(() => filter.OnAutoFunctionInvocationAsync(context,
+            _ => throw new TimeoutException("Connect failed: password=hunter2")));
+
+        channel.Writer.Complete();
+        var failure = Assert.Single(await channel.Reader.ReadAllAsync().ToListAsync(), e => e.Stage == "error");
+        Assert.DoesNotContain("hunter2", failure.Message);
+        Assert.DoesNotContain("hunter2", failure.Detail);
+    }
+
+    [Fact]
     public void OrchestratorEventLogRotatesToArchives()
     {
         var directory = Directory.CreateTempSubdirectory().FullName;
