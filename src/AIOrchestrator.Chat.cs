@@ -221,8 +221,7 @@ public partial class AIOrchestrator
                 : null;
             // Loaded only after the cancellation token is linked, so aborting the session also
             // aborts tool-server connection.
-            var mcpClients = await _mcpToolsLoader.LoadAsync(kernel, mcpEndpoints, token, mcpHeaders).ConfigureAwait(false);
-            kernelInfo.McpClients = mcpClients;
+            kernelInfo.McpClients = await _mcpToolsLoader.LoadAsync(kernel, mcpEndpoints, token, mcpHeaders).ConfigureAwait(false);
         }
 
         await progress.WriteAsync(new ProgressEvent
@@ -259,7 +258,7 @@ public partial class AIOrchestrator
             kernel.Data[UowIdDataKey]                = uowId;
         else
             kernel.Data.Remove(UowIdDataKey);
-        kernel.Data["AIOrchestrator.AssistantReadOnlyMode"] = readOnlyMode; // per-turn read-only marker
+        kernel.Data[AssistantReadOnlyFilter.ReadOnlyModeDataKey] = readOnlyMode; // per-turn read-only marker
 
         _eventLog?.Log(sessionId, new
         {
@@ -344,10 +343,9 @@ public partial class AIOrchestrator
                 "Session {SessionId}: iteration cap hit; trimmed {Count} SK-appended tool messages, reply replaced with fallback.",
                 sessionId, trimmed);
             // AiCube step limit: the reply carries a verdict; other modes keep the generic cap reply.
-            var capReply = mode == OrchestratorMode.AiCube
+            agentResponse = mode == OrchestratorMode.AiCube
                 ? ApplyStepLimitVerdict(agentResponse, userMessage)
                 : IterationCapFallbackReplyFor(userMessage);
-            agentResponse    = capReply;
             // Cleared here as well as at turn start so the flag cannot be observed after the turn
             // ends.
             kernel.Data.Remove(IterationCapHitDataKey);

@@ -60,8 +60,8 @@ namespace CyneRex.AI.Orchestrator
             var notice = ContainsCyrillic(userMessage) ? StepLimitNoticeRu : StepLimitNoticeEn;
             var body = StripVerdictLine(partialReply);
             return string.IsNullOrWhiteSpace(body)
-                ? notice + "\nRESULT: FAILURE"
-                : notice + "\n\n" + body + "\nRESULT: FAILURE";
+                ? notice + "\n" + VerdictFailure
+                : notice + "\n\n" + body + "\n" + VerdictFailure;
         }
 
         /// <summary>
@@ -298,7 +298,6 @@ namespace CyneRex.AI.Orchestrator
             var resolvedMax = kernel.Data.TryGetValue(MaxStepsDataKey, out var maxObj) && maxObj is int maxInt && maxInt > 0
                 ? maxInt
                 : MaxAutoInvocationAttempts;
-            int? roundLimit = resolvedMax;
 
             await foreach (var chunk in chatService.GetStreamingChatMessageContentsAsync(
                 history, settings, kernel, ct).ConfigureAwait(false))
@@ -319,11 +318,11 @@ namespace CyneRex.AI.Orchestrator
                 // This cap only trips when rounds keep starting without the invocation filter
                 // stopping them. The stream is abandoned, the flag is set in kernel.Data, and the
                 // text gathered so far is returned.
-                if (roundLimit is { } limit && completedRounds >= limit)
+                if (completedRounds >= resolvedMax)
                 {
                     _logger.LogWarning(
                         "Session {SessionId}: LLM round limit reached mid-stream (limit={Limit}) without the invocation filter firing — the model kept starting rounds that produced no successful tool call. Aborting the stream, keeping partial text.",
-                        sessionId, limit);
+                        sessionId, resolvedMax);
                     kernel.Data[IterationCapHitDataKey] = true;
                     break;
                 }
@@ -336,7 +335,7 @@ namespace CyneRex.AI.Orchestrator
                 {
                     sawContentSinceLastRoundStart = false;
                     var intermediate = pending.ToString().Trim();
-                    if (intermediate.Length >= 8)
+                    if (intermediate.Length >= MinLlmThinkingLength)
                     {
                         await EmitLlmThinkingAsync(progress, sessionId, intermediate, ct).ConfigureAwait(false);
                     }
@@ -389,7 +388,7 @@ namespace CyneRex.AI.Orchestrator
                     var cleanThought = IsThinkSentence(sentence, out var thought) ? thought : sentence;
                     // Fragments shorter than 8 characters are never emitted as thinking events, so
                     // stray punctuation and tiny fragments stay quiet.
-                    if (cleanThought.Length >= 8)
+                    if (cleanThought.Length >= MinLlmThinkingLength)
                     {
                         await EmitLlmThinkingAsync(progress, sessionId, cleanThought, ct).ConfigureAwait(false);
                     }
@@ -397,7 +396,7 @@ namespace CyneRex.AI.Orchestrator
             }
 
             var remaining = pending.ToString().Trim();
-            if (remaining.Length >= 8)
+            if (remaining.Length >= MinLlmThinkingLength)
             {
                 var thinkContent = IsThinkSentence(remaining, out var thinkClean) ? thinkClean : remaining;
                 await EmitLlmThinkingAsync(progress, sessionId, thinkContent, ct).ConfigureAwait(false);
@@ -444,7 +443,7 @@ namespace CyneRex.AI.Orchestrator
                 clean = sentence[ThinkTag.Length..].Trim();
                 // A think-prefixed sentence whose remainder is under 8 characters is not treated
                 // as a thought, and the caller falls back to the raw sentence.
-                return clean.Length >= 8;
+                return clean.Length >= MinLlmThinkingLength;
             }
             clean = string.Empty;
             return false;
@@ -513,7 +512,7 @@ namespace CyneRex.AI.Orchestrator
                 Message = "Agent step completed.",
                 StepNumber = ResolveCurrentStep(kernel),
                 MaxSteps = maxSteps,
-                Detail = AgentProgressText.Preview(AgentProgressText.RedactSecrets(modelText), 300),
+                Detail = AgentProgressText.Preview(AgentProgressText.RedactSecrets(modelText), AgentProgressText.MaxModelTextPreview),
                 SessionId = sessionId,
                 Timestamp = DateTimeOffset.UtcNow,
             }, ct).AsTask();

@@ -466,8 +466,7 @@ public partial class AIOrchestrator
         "GetCursor and (if recording was on) GetRecording to see what's already done, " +
         "then resume without duplicating cubes.";
     /// <summary>
-    /// Retry count for a failed call. With a value of 3, this is either 3 attempts in total or 3
-    /// retries after the first attempt, depending on how the loop counts.
+    /// Attempts in total for a call that keeps failing transiently: the last attempt rethrows.
     /// </summary>
     private const int MaxRetries = 3;
     /// <summary>

@@ -55,7 +55,7 @@ public class OrchestratorHttpServer
                 {
                     try
                     {
-                        context.Response.StatusCode = 403;
+                        context.Response.StatusCode = (int)HttpStatusCode.Forbidden;
                         context.Response.Close();
                     }
                     catch

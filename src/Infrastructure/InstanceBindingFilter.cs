@@ -57,7 +57,7 @@ internal sealed class InstanceBindingFilter : IAutoFunctionInvocationFilter
         rejectedId = null;
 
         // A missing, non-int or non-positive binding leaves the call untouched.
-        if (!kernel.Data.TryGetValue("AIOrchestrator.InstanceId", out var raw) || raw is not int id || id <= 0)
+        if (!kernel.Data.TryGetValue(AIOrchestrator.InstanceIdDataKey, out var raw) || raw is not int id || id <= 0)
             return false;
 
         var parameters = function.Metadata.Parameters;
@@ -99,13 +99,13 @@ internal sealed class InstanceBindingFilter : IAutoFunctionInvocationFilter
 
         if (actualId > 0)
         {
-            context.Kernel.Data["AIOrchestrator.InstanceId"] = actualId;
+            context.Kernel.Data[AIOrchestrator.InstanceIdDataKey] = actualId;
             _logger.LogInformation("Session rebound to browser instance {Port} after StartBrowser.", actualId);
             return;
         }
 
         // currentInstanceId=0 — сеанс действительно браузера не имеет.
-        context.Kernel.Data.Remove("AIOrchestrator.InstanceId");
+        context.Kernel.Data.Remove(AIOrchestrator.InstanceIdDataKey);
         _logger.LogInformation("Session has no browser after StartBrowser — instance binding cleared.");
     }
 

@@ -34,7 +34,7 @@ internal sealed class IterationLimitFilter : IAutoFunctionInvocationFilter
         await next(context).ConfigureAwait(false);
 
         // A positive int in Kernel.Data overrides the constructor limit for this kernel.
-        var limit = context.Kernel.Data.TryGetValue("AIOrchestrator.MaxSteps", out var raw)
+        var limit = context.Kernel.Data.TryGetValue(AIOrchestrator.MaxStepsDataKey, out var raw)
                     && raw is int k && k > 0
             ? k
             : _maxIterations;
@@ -50,17 +50,14 @@ internal sealed class IterationLimitFilter : IAutoFunctionInvocationFilter
 
             // Текст подставляется здесь, а факт достижения предела дополнительно отмечается
             // в Kernel.Data, чтобы вызывающий код мог отличить подменённый ответ от слов модели.
-            var text = context.Kernel.Data.TryGetValue("AIOrchestrator.IterationCapFallbackReply", out var customText)
+            var text = context.Kernel.Data.TryGetValue(AIOrchestrator.IterationCapFallbackReplyDataKey, out var customText)
                        && customText is string t && t.Length > 0
                 ? t
-                : "Я выполнил часть работы, но достиг лимита автоматических шагов в одном ответе. " +
-                  "Если задача ещё не закончена — напиши «продолжай»; тогда я сначала вызову " +
-                  "GetProjectStructure, GetCursor и (если шла запись) GetRecording, чтобы понять, что уже сделано, " +
-                  "и продолжу с того места, не дублируя кубики.";
+                : AIOrchestrator.IterationCapFallbackReplyRu;
 
             // The tool's real result is discarded in favour of the fallback text.
             context.Result = new FunctionResult(context.Function, text);
-            context.Kernel.Data["AIOrchestrator.IterationCapHit"] = true;
+            context.Kernel.Data[AIOrchestrator.IterationCapHitDataKey] = true;
             // Terminate stops further tool calls and hands the result back without another model
             // request.
             context.Terminate = true;

@@ -71,8 +71,8 @@ public class OrchestratorKernelFactory : IKernelFactory
         // The holder is shared with the session info so a per-turn progress channel can be set
         // later without rebuilding the kernel.
         kernel.AutoFunctionInvocationFilters.Add(new ToolInvocationLoggingFilter(_logger, holder, _eventLog));
-        // 64 is passed to IterationLimitFilter as the limit; this filter is added last.
-        kernel.AutoFunctionInvocationFilters.Add(new IterationLimitFilter(64, _logger));
+        // The per-response cap is passed to IterationLimitFilter as the limit; this filter is added last.
+        kernel.AutoFunctionInvocationFilters.Add(new IterationLimitFilter(AIOrchestrator.MaxAutoInvocationAttempts, _logger));
 
         _logger.LogInformation("Session {SessionId}: kernel built for model {ModelId}, endpoint {Endpoint}",
             sessionId, modelId, serverEndpoint);

@@ -40,7 +40,7 @@ internal sealed class ToolInvocationLoggingFilter : IAutoFunctionInvocationFilte
         var stepNumber = context.RequestSequenceIndex + 1;
         var maxSteps = ResolveMaxSteps(context.Kernel);
 
-        context.Kernel.Data["AIOrchestrator.CurrentStep"] = stepNumber;
+        context.Kernel.Data[AIOrchestrator.CurrentStepDataKey] = stepNumber;
         var detail = AgentProgressText.DescribeArguments(arguments);
         _logger.LogInformation("[ToolCall] Invoking {Plugin}.{Function} with arguments: {Arguments}", pluginName, functionName, argsPreview);
 
@@ -121,7 +121,7 @@ internal sealed class ToolInvocationLoggingFilter : IAutoFunctionInvocationFilte
                     FunctionName = functionName,
                     StepNumber = stepNumber,
                     MaxSteps = maxSteps,
-                    Detail = AgentProgressText.Preview(AgentProgressText.RedactSecrets(ex.Message), 200),
+                    Detail = AgentProgressText.Preview(AgentProgressText.RedactSecrets(ex.Message), AgentProgressText.MaxToolResultPreview),
                     ElapsedMs = sw.ElapsedMilliseconds,
                     SessionId = string.Empty,
                     Timestamp = DateTimeOffset.UtcNow,
@@ -135,7 +135,7 @@ internal sealed class ToolInvocationLoggingFilter : IAutoFunctionInvocationFilte
         finally
         {
             // Always record invocation attempts, including failures.
-            if (context.Kernel.Data.TryGetValue("AIOrchestrator.ToolCallStats", out var statsObj) &&
+            if (context.Kernel.Data.TryGetValue(AIOrchestrator.ToolCallStatsDataKey, out var statsObj) &&
                 statsObj is Dictionary<string, (int Invocations, int Failures)> stats)
             {
                 // Locked because the same dictionary is also read under this lock by
@@ -154,11 +154,11 @@ internal sealed class ToolInvocationLoggingFilter : IAutoFunctionInvocationFilte
             // Example: four successful GetDomText calls in a row make this 5 on the fifth; a
             // failed read or any other tool sets it back to 0.
             int consecutiveDomText = isDomRead && !failed ? GetConsecutiveDomText(context.Kernel) + 1 : 0;
-            context.Kernel.Data["AIOrchestrator.ConsecutiveDomText"] = consecutiveDomText;
+            context.Kernel.Data[AIOrchestrator.ConsecutiveDomTextDataKey] = consecutiveDomText;
 
             // The current call's own key is skipped when looking for commits, so a DOM read never
             // counts as one.
-            if (!failed && isDomRead && consecutiveDomText >= 5 && !HasUsedAnyCommitToolThisTurn(context.Kernel, statKey))
+            if (!failed && isDomRead && consecutiveDomText >= AIOrchestrator.ConsecutiveDomTextHintThreshold && !HasUsedAnyCommitToolThisTurn(context.Kernel, statKey))
             {
                 // Soft hint appended to the tool result: nothing has been committed to the project yet.
                 var hint = string.Format(AIOrchestrator.DomTextLoopHintFormat, consecutiveDomText);
@@ -176,7 +176,7 @@ internal sealed class ToolInvocationLoggingFilter : IAutoFunctionInvocationFilte
             // Event log entries are written only when a non-empty session id is present in kernel
             // data.
             if (_eventLog != null &&
-                context.Kernel.Data.TryGetValue("AIOrchestrator.SessionId", out var sid) &&
+                context.Kernel.Data.TryGetValue(AIOrchestrator.SessionIdDataKey, out var sid) &&
                 sid is string sidStr && !string.IsNullOrEmpty(sidStr))
             {
                 _eventLog.Log(sidStr, new
@@ -199,9 +199,9 @@ internal sealed class ToolInvocationLoggingFilter : IAutoFunctionInvocationFilte
     private static int? ResolveMaxSteps(Kernel kernel)
     {
         // Zero, negative or non-int values are treated as having no step limit.
-        return kernel.Data.TryGetValue("AIOrchestrator.MaxSteps", out var v) && v is int i && i > 0
+        return kernel.Data.TryGetValue(AIOrchestrator.MaxStepsDataKey, out var v) && v is int i && i > 0
             ? i
-            : (int?)null;
+            : null;
     }
 
     private static bool IsDomReadCall(string functionName)
@@ -212,7 +212,7 @@ internal sealed class ToolInvocationLoggingFilter : IAutoFunctionInvocationFilte
 
     private static int GetConsecutiveDomText(Kernel kernel)
     {
-        return kernel.Data.TryGetValue("AIOrchestrator.ConsecutiveDomText", out var v) && v is int i ? i : 0;
+        return kernel.Data.TryGetValue(AIOrchestrator.ConsecutiveDomTextDataKey, out var v) && v is int i ? i : 0;
     }
 
     /// <summary>
@@ -341,7 +341,7 @@ internal sealed class ToolInvocationLoggingFilter : IAutoFunctionInvocationFilte
     /// </summary>
     private static bool HasUsedAnyCommitToolThisTurn(Kernel kernel, string currentStatKey)
     {
-        if (!kernel.Data.TryGetValue("AIOrchestrator.ToolCallStats", out var statsObj) ||
+        if (!kernel.Data.TryGetValue(AIOrchestrator.ToolCallStatsDataKey, out var statsObj) ||
             statsObj is not Dictionary<string, (int Invocations, int Failures)> stats)
             return false;
 
